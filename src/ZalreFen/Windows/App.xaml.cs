@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace VPNRakyat.Windows;
+
+public partial class App : Application
+{
+}
