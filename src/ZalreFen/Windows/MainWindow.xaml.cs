@@ -16,9 +16,9 @@ namespace VPNRakyat.Windows;
 
 public partial class MainWindow : Window
 {
-    private const string ApiBase = "https://panel.service.example/api/v2/app/devices";
+    private static readonly string ApiBase = Environment.GetEnvironmentVariable("VPNRAKYAT_API_BASE") ?? "https://panel.service.example/api/v2/app/devices";
     private const string UpdateChannel = "preview";
-    private const string UpdateManifestUrl = "https://service.example/updates/preview/latest.json";
+    private static readonly string UpdateManifestUrl = Environment.GetEnvironmentVariable("VPNRAKYAT_UPDATE_MANIFEST_URL") ?? "https://service.example/updates/preview/latest.json";
     private const string UpdatePublicKey = "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEfrW4E/cUNo0SkYtlDv3xB1gIMOMt2YIcG49HiQg9TM7g5KBDd2FWfUYTlK73fQoG6zTT4vor0H5GBUGb6ihu5w==";
     private const string CurrentVersion = "0.4.2-preview";
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(20) };
@@ -246,7 +246,7 @@ public partial class MainWindow : Window
     private async Task RotateAccessTokenAsync()
     {
         using var content = new StringContent("{}", Encoding.UTF8, "application/json");
-        using var response = await _http.PostAsync("https://panel.service.example/api/v2/app/devices/token/rotate", content);
+        using var response = await _http.PostAsync($"{ApiBase}/token/rotate", content);
         await EnsureSuccessAsync(response, "Gagal memperbarui token perangkat");
         var json = await response.Content.ReadAsStringAsync();
         var token = JsonSerializer.Deserialize<ActivationResponse>(json)?.data?.access_token;
