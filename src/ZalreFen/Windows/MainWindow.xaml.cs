@@ -41,7 +41,8 @@ public partial class MainWindow : Window
             var pending = Path.Combine(DeviceDirectory, "pending-update.txt");
             if (File.Exists(pending))
             {
-                await ReportUpdateAsync("install_succeeded", File.ReadAllText(pending).Trim());
+                var pendingVersion = File.ReadAllText(pending).Trim();
+                await ReportUpdateAsync(IsNewerVersion(pendingVersion, CurrentVersion) ? "install_failed" : "install_succeeded", pendingVersion);
                 File.Delete(pending);
             }
             await CheckForUpdatesAsync();
@@ -228,6 +229,14 @@ public partial class MainWindow : Window
         for (var attempt = 0; attempt < 30; attempt++)
         {
             var response = await _http.GetAsync($"{ApiBase}/status");
+            if (response.StatusCode == HttpStatusCode.Unauthorized && attempt == 0)
+            {
+                // The panel revoked or expired the stored token: activate the device again.
+                _accessToken = await ActivateDeviceAsync();
+                SaveAccessToken(_accessToken);
+                _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
+                continue;
+            }
             await EnsureSuccessAsync(response, "Gagal membaca status perangkat");
             var status = JsonSerializer.Deserialize<StatusResponse>(await response.Content.ReadAsStringAsync())?.data;
             if (status == null) throw new InvalidOperationException("Status perangkat tidak valid.");
