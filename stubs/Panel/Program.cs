@@ -1,5 +1,5 @@
 // Stand-in for the VPN Rakyat panel (/api/v2/app/devices) and update host (/updates/{channel}/{file}).
-// It keeps its state in memory and answers what src/ZalreFen/Windows/MainWindow.xaml.cs calls.
+// It keeps its state in memory and answers what src/VPNRakyat/Windows/MainWindow.xaml.cs calls.
 using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.FileProviders;
